@@ -224,6 +224,14 @@ namespace SearchOptionsFlyout
         {
             // Re-enables Clear History on every load, because an earlier clear left it disabled.
             btnClearSearchHistory.IsEnabled = true;
+            // Shows every optional row again, because an earlier load may have collapsed it; the
+            // checks below collapse only what this market and the allowed features rule out.
+            chkSearchAndImageSuggestions.Visibility = Visibility.Visible;
+            chkAnswer.Visibility = Visibility.Visible;
+            txtOtherToolbarSettingsHeader.Visibility = Visibility.Visible;
+            recOtherToolbarSettings.Visibility = Visibility.Visible;
+            spSearchIncentivesButton.Visibility = Visibility.Visible;
+            spPreFetchNextResult.Visibility = Visibility.Visible;
             chkSearchHistory.IsChecked = (bool)DropWindowCallback.Invoke("IsHistoryEnabled");
             chkSearchAndImageSuggestions.IsChecked = (bool)DropWindowCallback.Invoke("IsSuggestionEnabled");
             chkAnswer.IsChecked = (bool)DropWindowCallback.Invoke("IsAnswerEnabled");
