@@ -113,7 +113,7 @@ namespace SearchOptionsFlyout
             HtmlPage.RegisterScriptableObject("thePage", this);
 
             //Assign event handlers
-            this.KeyDown += Flyout_KeyUp;
+            this.KeyDown += Flyout_KeyDown;
             btnSaveSettings.Click += btnSaveSettings_Click;
             btnCancel.Click += btnCancel_Click;
             btnClearSearchHistory.Click += btnClearSearchHistory_Click;
@@ -123,10 +123,9 @@ namespace SearchOptionsFlyout
         }
 
         /// <summary>
-        /// Attached to KeyDown despite the name. Enter saves the settings just like the Save
-        /// button, and Escape closes like Cancel.
+        /// Enter saves the settings just like the Save button, and Escape closes like Cancel.
         /// </summary>
-        private void Flyout_KeyUp(object sender, KeyEventArgs e)
+        private void Flyout_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Escape)
             {
