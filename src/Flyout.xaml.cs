@@ -77,16 +77,15 @@ namespace SearchOptionsFlyout
             StreamResourceInfo resourceFile = Application.GetResourceStream(new StreamResourceInfo(App.resStream, "application/binary"), new Uri("SearchOptionsFlyoutLoc.dll", UriKind.Relative));
             assembly = assemblyPart.Load(resourceFile.Stream);
             // Tries the full culture folder first, e.g. "en-GB/...", then the language folder,
-            // e.g. "en/...". If neither is found, strings come from the neutral assembly. The
-            // satellite file name is spelled in different case from the neutral one.
-            StreamResourceInfo satResourceFile = Application.GetResourceStream(new StreamResourceInfo(App.resStream, "application/binary"), new Uri(Thread.CurrentThread.CurrentCulture.Name + "/SearchOptionsflyoutLoc.resources.dll", UriKind.Relative));
+            // e.g. "en/...". If neither is found, strings come from the neutral assembly.
+            StreamResourceInfo satResourceFile = Application.GetResourceStream(new StreamResourceInfo(App.resStream, "application/binary"), new Uri(Thread.CurrentThread.CurrentCulture.Name + "/SearchOptionsFlyoutLoc.resources.dll", UriKind.Relative));
             if (satResourceFile != null)
             {
                 assemblyPart.Load(satResourceFile.Stream);
             }
             else
             {
-                satResourceFile = Application.GetResourceStream(new StreamResourceInfo(App.resStream, "application/binary"), new Uri(Thread.CurrentThread.CurrentCulture.TwoLetterISOLanguageName + "/SearchOptionsflyoutLoc.resources.dll", UriKind.Relative));
+                satResourceFile = Application.GetResourceStream(new StreamResourceInfo(App.resStream, "application/binary"), new Uri(Thread.CurrentThread.CurrentCulture.TwoLetterISOLanguageName + "/SearchOptionsFlyoutLoc.resources.dll", UriKind.Relative));
                 if (satResourceFile != null)
                 {
                     assemblyPart.Load(satResourceFile.Stream);
