@@ -310,10 +310,10 @@ namespace SearchOptionsFlyout
                 //Get element's measure first
                 this.Measure(new Size(530d, double.PositiveInfinity));
                 //Cast the height to Int32 after getting its size
-                int Height = (int)this.DesiredSize.Height;
+                int height = (int)this.DesiredSize.Height;
                 //Populate the array
-                object[] myArray = { Height };
-                _dropWindowCallback.Invoke("SetHeight", myArray);
+                object[] inputParams = { height };
+                _dropWindowCallback.Invoke("SetHeight", inputParams);
             }
         }
     }
