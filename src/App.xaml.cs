@@ -38,10 +38,7 @@ namespace SearchOptionsFlyout
         {
             WebClient wc = new WebClient();
             wc.OpenReadCompleted += wc_OpenReadCompleted;
-            string uriString = "https://resources.example/SearchOptionsFlyoutLoc.xap";
-            Uri uri = new Uri(uriString);
-
-            wc.OpenReadAsync(uri);
+            wc.OpenReadAsync(new Uri("https://resources.example/SearchOptionsFlyoutLoc.xap"));
         }
 
         private void Application_Exit(object sender, EventArgs e)
@@ -55,7 +52,7 @@ namespace SearchOptionsFlyout
                 e.Handled = true;
                 // Deferred through the dispatcher so the error reaches the page after the current
                 // handler returns. Under a debugger it is left unhandled instead.
-                Deployment.Current.Dispatcher.BeginInvoke(new Action(() => this.ReportErrorToDOM(e)));
+                Deployment.Current.Dispatcher.BeginInvoke(() => this.ReportErrorToDOM(e));
             }
         }
 
